@@ -62,7 +62,7 @@ static void Serve(TcpClient client, string pgConnection)
         }
         catch (Exception e)
         {
-            tds.Error(e is PostgresException pg ? pg.MessageText : e.Message);
+            tds.Error(e is PostgresException postgres ? postgres.MessageText : e.Message);
             tds.Done(Tds.Failed, 0, 0);
         }
         tds.Send(stream);
