@@ -52,11 +52,7 @@ class Session(NpgsqlConnection pg)
     {
         using var command = new NpgsqlCommand(sql, pg) { AllResultTypesAreUnknown = true };
         foreach (var name in names)
-        {
-            if (!args.TryGetValue(name, out var value))
-                throw new Exception($"Must declare the scalar variable \"{name}\".");
-            command.Parameters.Add(new NpgsqlParameter { Value = (object)value ?? DBNull.Value, NpgsqlDbType = NpgsqlDbType.Unknown });
-        }
+            command.Parameters.Add(new NpgsqlParameter { Value = (object)args[name] ?? DBNull.Value, NpgsqlDbType = NpgsqlDbType.Unknown });
         using var reader = command.ExecuteReader();
         string first = null;
         long rows = 0;
@@ -115,15 +111,12 @@ class Session(NpgsqlConnection pg)
                 Replace[k] = "";
         }
 
-        static string Text(TSqlFragment f) =>
-            string.Concat(Enumerable.Range(f.FirstTokenIndex, f.FragmentLength > 0 ? f.LastTokenIndex - f.FirstTokenIndex + 1 : 0).Select(k => f.ScriptTokenStream[k].Text));
-
         public override void Visit(QuerySpecification node)
         {
             if (node.TopRowFilter == null)
                 return;
             Blank(node.TopRowFilter.FirstTokenIndex, node.TopRowFilter.LastTokenIndex);
-            After[node.LastTokenIndex] = After.GetValueOrDefault(node.LastTokenIndex) + " LIMIT " + Text(node.TopRowFilter.Expression);
+            After[node.LastTokenIndex] = After.GetValueOrDefault(node.LastTokenIndex) + " LIMIT " + Sql(node.TopRowFilter.Expression, null);
         }
 
         public override void Visit(SelectScalarExpression node)
