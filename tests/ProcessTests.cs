@@ -3,6 +3,7 @@ using Dapper;
 using GlobalVar;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BASE_RFID_TMS.Tests
@@ -118,6 +119,11 @@ namespace BASE_RFID_TMS.Tests
             Assert.Equal("WS8", One("select location_id from SL_WORKSHOP where slw_no='SLW2026100001'"));
             Assert.Equal("2", One("select count(*) from SL_WORKSHOP_DETAIL where slw_no='SLW2026100001'"));
             Assert.Equal("2", One("select count(*) from TIRE where location_id='WS8'"));
+
+            // two submissions at once in the same month: each gets a number and a header of its own
+            Task.WaitAll(Task.Run(() => Process.InsertSendToWorkshopBeforeScrapProcess(new cCrudSLWScrap { data = "[{\"tire_id\":\"T8C\"}]", slw_no = "", date_created = "2026-10-06 09:00:00", location_id = "WS8C", userid = "u8" })),
+                         Task.Run(() => Process.InsertSendToWorkshopBeforeScrapProcess(new cCrudSLWScrap { data = "[{\"tire_id\":\"T8D\"}]", slw_no = "", date_created = "2026-10-06 09:00:00", location_id = "WS8D", userid = "u8" })));
+            Assert.Equal("3", One("select count(distinct slw_no) from SL_WORKSHOP where slw_no like 'SLW202610%'"));
         }
 
         [Fact]
@@ -140,6 +146,11 @@ namespace BASE_RFID_TMS.Tests
             Assert.Equal("E9A", One("select epc_rfid from TIRE_TRACKING where tire_id='T9A' and process_id='112'"));
             Assert.Equal("0", One("select epc_rfid from TIRE_TRACKING where tire_id='T9B' and process_id='112'"));
             Assert.Equal("2", One("select count(*) from TIRE where status_id='8' and location_id='L9'"));
+
+            // two letters at once in the same month: each stock-in gets a number of its own
+            Task.WaitAll(Task.Run(() => Process.InsertLetterFoundTire(new cCrudLetterFound { data = "[{\"tire_id\":\"T9C\"},{\"tire_id\":\"T9E\"},{\"tire_id\":\"T9G\"}]", letter_no = "LTF9C", letter_date = "2026-09-02", location_id = "L9", date_created = "2026-09-02 10:00:00", userid = "u9" })),
+                         Task.Run(() => Process.InsertLetterFoundTire(new cCrudLetterFound { data = "[{\"tire_id\":\"T9D\"},{\"tire_id\":\"T9F\"},{\"tire_id\":\"T9H\"}]", letter_no = "LTF9D", letter_date = "2026-09-02", location_id = "L9", date_created = "2026-09-02 10:00:00", userid = "u9" })));
+            Assert.Equal("8", One("select count(distinct stock_in_id) from TIRE_STOCK_IN where stock_in_id like 'STI202609%'"));
         }
 
         // the error paths that the jobs rest on

@@ -42,6 +42,10 @@ class Session(NpgsqlConnection pg)
                 Execute(tds, $"CREATE FUNCTION {Sql(f.Name, null)}({string.Join(", ", parameters)}) RETURNS {Sql(((ScalarFunctionReturnType)f.ReturnType).DataType, null)} " +
                     $"LANGUAGE sql AS $$ SELECT {Sql(((ReturnStatement)body).Expression, null)} $$", names, args);
                 break;
+            case ExecuteStatement e: // sp_getapplock: an exclusive lock on the resource, held to the transaction's end
+                var resource = ((ExecutableProcedureReference)e.ExecuteSpecification.ExecutableEntity).Parameters[0].ParameterValue;
+                Execute(null, $"SELECT pg_advisory_xact_lock(hashtext({Sql(resource, names)}))", names, args);
+                break;
             default:
                 Execute(tds, Sql(statement, names), names, args);
                 break;

@@ -571,7 +571,6 @@ namespace BASE_RFID_TMS.Models
             string ym = Convert.ToDateTime(p.date_created).ToString("yyyyMM");
             if (p.slw_no == "0" || p.slw_no == "")
             {
-                _slw_no = getNextSlwNo(ym);
                 using (SqlConnection cn = new SqlConnection(ConfigurationManager.ConnectionStrings["LocalSqlServer"].ToString()))
                 {
 
@@ -582,6 +581,9 @@ namespace BASE_RFID_TMS.Models
                     {
                         try
                         {
+                            // one submission at a time takes the next number, until it commits
+                            cn.Execute("EXEC sp_getapplock @Resource = 'SL_WORKSHOP', @LockMode = 'Exclusive'", transaction: t);
+                            _slw_no = getNextSlwNo(ym);
 
                             cn.Execute(@"IF (NOT EXISTS (select TOP 1 slw_no from SL_WORKSHOP where slw_no=@no_slw) ) 
                                         BEGIN 
