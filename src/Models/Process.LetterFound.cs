@@ -32,12 +32,26 @@ namespace BASE_RFID_TMS.Models
                     {
                         // one letter at a time numbers its stock-ins, until it commits
                         connection.Execute("EXEC sp_getapplock @Resource = 'TIRE_STOCK_IN', @LockMode = 'Exclusive'", null, transaction);
-                        connection.Execute("IF (NOT EXISTS (select TOP 1 letter_found_no from LETTER_FOUND where letter_found_no=@letter_no) ) \r\n                                    BEGIN \r\n                                        INSERT INTO LETTER_FOUND \r\n                                        (letter_found_no,letter_found_date,location_id,finder, shift_group_mech, qty_found, description, photo,date_created,is_delete,userid)\r\n                                        values (@letter_no,@letter_date,@location_id,@finder,@shift_groud_merch,@qty_found,@description,@photo,@date_created,0,@userid)\r\n                                    END \r\n                                \r\n                                ", new { letter_no = p.letter_no, letter_date = p.letter_date, location_id = p.location_id, finder = p.finder, shift_groud_merch = p.shift_groud_merch, qty_found = p.qty_found, photo = p.photo, date_created = p.date_created,description=p.description, userid = p.userid }, transaction);
+                        connection.Execute(@"IF (NOT EXISTS (select TOP 1 letter_found_no from LETTER_FOUND where letter_found_no=@letter_no) ) 
+                                    BEGIN 
+                                        INSERT INTO LETTER_FOUND 
+                                        (letter_found_no,letter_found_date,location_id,finder, shift_group_mech, qty_found, description, photo,date_created,is_delete,userid)
+                                        values (@letter_no,@letter_date,@location_id,@finder,@shift_groud_merch,@qty_found,@description,@photo,@date_created,0,@userid)
+                                    END 
+                                
+                                ", new { letter_no = p.letter_no, letter_date = p.letter_date, location_id = p.location_id, finder = p.finder, shift_groud_merch = p.shift_groud_merch, qty_found = p.qty_found, photo = p.photo, date_created = p.date_created,description=p.description, userid = p.userid }, transaction);
                         foreach (var listTire in dataDetail)
                         {
                             string current_epc_tire = getEPCCurrentTire(listTire.tire_id);
 
-                            connection.Execute("IF (NOT EXISTS (select TOP 1 letter_found_no from LETTER_FOUND_DETAIL where letter_found_no=@letter_no and letter_found_date=@letter_date and tire_id=@tire_id) ) \r\n                                    BEGIN \r\n                                        INSERT INTO LETTER_FOUND_DETAIL \r\n                                        (letter_found_no,letter_found_date,tire_id,date_created,is_delete,userid)\r\n                                        values (@letter_no,@letter_date,@tire_id,@date_created,0,@userid)\r\n                                    END \r\n                                \r\n                                ", new { letter_no = p.letter_no, letter_date = p.letter_date, date_created = p.date_created, tire_id = listTire.tire_id, date_modified = mydate, userid = p.userid }, transaction);
+                            connection.Execute(@"IF (NOT EXISTS (select TOP 1 letter_found_no from LETTER_FOUND_DETAIL where letter_found_no=@letter_no and letter_found_date=@letter_date and tire_id=@tire_id) ) 
+                                    BEGIN 
+                                        INSERT INTO LETTER_FOUND_DETAIL 
+                                        (letter_found_no,letter_found_date,tire_id,date_created,is_delete,userid)
+                                        values (@letter_no,@letter_date,@tire_id,@date_created,0,@userid)
+                                    END 
+                                
+                                ", new { letter_no = p.letter_no, letter_date = p.letter_date, date_created = p.date_created, tire_id = listTire.tire_id, date_modified = mydate, userid = p.userid }, transaction);
 
                             connection.Execute(@"
                                             insert into tire_stock_in (stock_in_id, date_created, location_id, tire_id, is_delete,date_modified, userid)
