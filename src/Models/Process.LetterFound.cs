@@ -17,10 +17,10 @@ namespace BASE_RFID_TMS.Models
             List<cCrudLetterFoundDetail> dataDetail = new List<cCrudLetterFoundDetail>();
             dataDetail = JsonConvert.DeserializeObject<List<cCrudLetterFoundDetail>>(p.data); 
 
-            cRespon item = new cRespon();
-            item.flag = true; item.status = ""; item.message = "";
+            cRespon r = new cRespon();
+            r.flag = true; r.status = ""; r.message = "";
 
-            DateTime mydate = DateTime.Now;
+            DateTime postedDate = DateTime.Now;
             string yearmonth = Convert.ToDateTime(p.date_created).ToString("yyyyMM");
 
             using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["LocalSqlServer"].ToString()))
@@ -40,9 +40,9 @@ namespace BASE_RFID_TMS.Models
                                     END 
                                 
                                 ", new { letter_no = p.letter_no, letter_date = p.letter_date, location_id = p.location_id, finder = p.finder, shift_groud_merch = p.shift_groud_merch, qty_found = p.qty_found, photo = p.photo, date_created = p.date_created,description=p.description, userid = p.userid }, transaction);
-                        foreach (var listTire in dataDetail)
+                        foreach (var item in dataDetail)
                         {
-                            string current_epc_tire = getEPCCurrentTire(listTire.tire_id);
+                            string current_epc_tire = getEPCCurrentTire(item.tire_id);
 
                             connection.Execute(@"IF (NOT EXISTS (select TOP 1 letter_found_no from LETTER_FOUND_DETAIL where letter_found_no=@letter_no and letter_found_date=@letter_date and tire_id=@tire_id) ) 
                                     BEGIN 
@@ -51,14 +51,14 @@ namespace BASE_RFID_TMS.Models
                                         values (@letter_no,@letter_date,@tire_id,@date_created,0,@userid)
                                     END 
                                 
-                                ", new { letter_no = p.letter_no, letter_date = p.letter_date, date_created = p.date_created, tire_id = listTire.tire_id, date_modified = mydate, userid = p.userid }, transaction);
+                                ", new { letter_no = p.letter_no, letter_date = p.letter_date, date_created = p.date_created, tire_id = item.tire_id, date_modified = postedDate, userid = p.userid }, transaction);
 
                             connection.Execute(@"
                                             insert into tire_stock_in (stock_in_id, date_created, location_id, tire_id, is_delete,date_modified, userid)
-                                           values ([dbo].[NextStockInId](@yearmonth),@date_created,@location_id,@tire_id,0,@date_created,@userid)", new { yearmonth = yearmonth, location_id = p.location_id, date_created = p.date_created, tire_id = listTire.tire_id, userid = p.userid }, transaction);
+                                           values ([dbo].[NextStockInId](@yearmonth),@date_created,@location_id,@tire_id,0,@date_created,@userid)", new { yearmonth = yearmonth, location_id = p.location_id, date_created = p.date_created, tire_id = item.tire_id, userid = p.userid }, transaction);
 
                             connection.Execute(@"insert into tire_tracking (tire_id,epc_rfid, process_id, smo_id, smr_id, location_id, is_delete, date_created,date_modified, userid)
-                                         values (@tire_id,@current_epc_tire,'112','XXX','XXX',@location_id,0,@date_created,@date_created,@userid)", new { tire_id = listTire.tire_id, userid = p.userid, current_epc_tire = current_epc_tire, location_id = p.location_id, date_created = p.date_created }, transaction);
+                                         values (@tire_id,@current_epc_tire,'112','XXX','XXX',@location_id,0,@date_created,@date_created,@userid)", new { tire_id = item.tire_id, userid = p.userid, current_epc_tire = current_epc_tire, location_id = p.location_id, date_created = p.date_created }, transaction);
 
 
 
@@ -67,7 +67,7 @@ namespace BASE_RFID_TMS.Models
                             connection.Execute(@"     
                                     UPDATE TIRE SET status_id='8',location_id = @location_id, date_modified = @date_created, userid=@userid WHERE tire_id = @tire_id
                                     ",
-                           new { location_id = p.location_id, date_created = p.date_created, tire_id = listTire.tire_id, userid = p.userid }, transaction);
+                           new { location_id = p.location_id, date_created = p.date_created, tire_id = item.tire_id, userid = p.userid }, transaction);
 
 
                         }
@@ -76,23 +76,23 @@ namespace BASE_RFID_TMS.Models
                     catch (Exception e)
                     {
                         transaction.Rollback();
-                        item.flag = false;
-                        item.message = "# Failed, " + e.Message.ToString();
+                        r.flag = false;
+                        r.message = "# Failed, " + e.Message.ToString();
                     }
                 }
                 connection.Close();
             }
 
-            if (item.flag == true)
+            if (r.flag == true)
             {
-                item.message = "The statement letter found created. Letter No: " + p.letter_no; item.status = "success";
+                r.message = "The statement letter found created. Letter No: " + p.letter_no; r.status = "success";
             }
             else
             {
-                item.status = "failed";
+                r.status = "failed";
             }
 
-            return item;
+            return r;
         }
         #endregion
     }
