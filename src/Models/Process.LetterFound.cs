@@ -14,8 +14,7 @@ namespace BASE_RFID_TMS.Models
         #region Letter found (LTF)
         public static cRespon InsertLetterFoundTire(cCrudLetterFound p)
         {
-            List<cCrudLetterFoundDetail> dataDetail = new List<cCrudLetterFoundDetail>();
-            dataDetail = JsonConvert.DeserializeObject<List<cCrudLetterFoundDetail>>(p.data); 
+            List<cCrudLetterFoundDetail> dataDetail = JsonConvert.DeserializeObject<List<cCrudLetterFoundDetail>>(p.data);
 
             cRespon r = new cRespon();
             r.flag = true; r.status = ""; r.message = "";
@@ -77,7 +76,7 @@ namespace BASE_RFID_TMS.Models
                     {
                         transaction.Rollback();
                         r.flag = false;
-                        r.message = "# Failed, " + e.Message.ToString();
+                        r.message = "# Failed, " + e.Message;
                     }
                 }
                 connection.Close();

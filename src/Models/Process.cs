@@ -68,7 +68,7 @@ namespace BASE_RFID_TMS.Models
                     {
                         t.Rollback();
                         r.flag = false;
-                        r.message = "# Failed, " + e.Message.ToString();
+                        r.message = "# Failed, " + e.Message;
                     }
 
                 }
@@ -124,7 +124,7 @@ namespace BASE_RFID_TMS.Models
                     {
                         t.Rollback();
                         r.flag = false;
-                        r.message = "# Failed, " + e.Message.ToString();
+                        r.message = "# Failed, " + e.Message;
                     }
 
                 }
@@ -173,7 +173,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["no"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -204,7 +204,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["no"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -235,7 +235,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["no"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -266,7 +266,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["no"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -301,7 +301,7 @@ namespace BASE_RFID_TMS.Models
                 val = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["axis_id"]).FirstOrDefault();
             }
 
-            return val.ToString();
+            return val;
 
         }
 
@@ -332,7 +332,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["no"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -363,7 +363,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["no"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -394,7 +394,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["no"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -455,7 +455,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["location_type_id"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -485,7 +485,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["location_id"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -520,7 +520,7 @@ namespace BASE_RFID_TMS.Models
                 val1 = "0";
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
@@ -552,14 +552,13 @@ namespace BASE_RFID_TMS.Models
                 val1 = dt.Rows.Cast<DataRow>().Select(dr => (string)dr["service_action_type"]).FirstOrDefault();
             }
 
-            return val1.ToString();
+            return val1;
 
         }
 
         public static cRespon InsertSendToWorkshopBeforeScrapProcess(cCrudSLWScrap p)
         {
-            List<cCrudSLWScrapTireDetail> data = new List<cCrudSLWScrapTireDetail>();
-            data = JsonConvert.DeserializeObject<List<cCrudSLWScrapTireDetail>>(p.data);
+            List<cCrudSLWScrapTireDetail> data = JsonConvert.DeserializeObject<List<cCrudSLWScrapTireDetail>>(p.data);
 
             cRespon r = new cRespon();
             r.flag = true;
@@ -631,7 +630,7 @@ namespace BASE_RFID_TMS.Models
                         {
                             t.Rollback();
                             r.flag = false;
-                            r.message = "# Failed, " + e.Message.ToString();
+                            r.message = "# Failed, " + e.Message;
                         }
 
                     }
